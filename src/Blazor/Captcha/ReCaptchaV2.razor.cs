@@ -86,6 +86,8 @@ namespace Jalnovik.Blazor.Captcha
 					this.SiteKey,
 					DefaultCulture.TwoLetterISOLanguageName,
 					OperationCancellationToken).ConfigureAwait(false);
+				// Re-rendered so that the outer div carries the widget id that SetCulture looks up.
+				await this.InvokeAsync(this.StateHasChanged).ConfigureAwait(false);
 
 				// The pending value is cleared before applying it so that SetCulture does not
 				// store it again.
@@ -128,10 +130,9 @@ namespace Jalnovik.Blazor.Captcha
 				return;
 			}
 
-			// The selector is built from Id, while the outer div id is built from the widget id,
-			// so the two must stay in step for the lookup to match.
+			// The outer div id is built from the widget id, so the lookup is too.
 			await this.ReCaptchaV2Adapter
-				.SetCaptchaCulture($"#recaptcha-container-{Id}", newCulture, OperationCancellationToken).ConfigureAwait(false);
+				.SetCaptchaCulture($"#recaptcha-container-{this.captchaId}", newCulture, OperationCancellationToken).ConfigureAwait(false);
 		}
 
 		/// <summary>

@@ -77,8 +77,7 @@ public class ReCaptchaV3 : ComponentBase, IAsyncDisposable, ICancellationParamet
                                                                          IsDarkTheme ? "dark" : "light",
                                                                          Position,
                                                                          OperationCancellationToken).ConfigureAwait(false);
-            // A language queued before the adapter was available is applied once the widget
-            // exists.
+            // A language queued before the widget existed is applied once it does.
             if (!string.IsNullOrWhiteSpace(pendingCulture))
             {
                 var c = pendingCulture;
@@ -106,7 +105,8 @@ public class ReCaptchaV3 : ComponentBase, IAsyncDisposable, ICancellationParamet
 
     public async Task SetCultureAsync(string newCulture)
     {
-        if (ReCaptchaV3Adapter is null)
+        // Deferred until the render has loaded the script with the site key, theme and position.
+        if (ReCaptchaV3Adapter is null || string.IsNullOrEmpty(reCaptchaV3Token))
         {
             pendingCulture = newCulture;
             return;

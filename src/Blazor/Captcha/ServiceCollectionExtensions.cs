@@ -1,5 +1,9 @@
+using Jalnovik.Blazor.JSInterop;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Microsoft.JSInterop;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Jalnovik.Blazor.Captcha;
@@ -10,6 +14,10 @@ public static class ServiceCollectionExtensions
 	{
 		ArgumentNullException.ThrowIfNull(services);
 
+		// Scoped like IJSRuntime, which each adapter takes.
+		services.TryAddScoped<IDomFileInjector, DomFileInjector>();
+		services.TryAddScoped(sp => new ReCaptchaV2JS(sp.GetRequiredService<IJSRuntime>(), sp.GetRequiredService<IDomFileInjector>(), sp.GetService<ILogger<ReCaptchaV2JS>>()));
+		services.TryAddScoped<ReCaptchaV3JS>();
 	}
 
 	/// <summary>
@@ -30,14 +38,18 @@ public static class ServiceCollectionExtensions
 		// failing on first use.
 		services.AddOptionsWithValidateOnStart<CaptchaOptions>()
 			.Configure(wrappedOptions.ToAction());
+		services.TryAddEnumerable(ServiceDescriptor.Singleton<IValidateOptions<CaptchaOptions>, CaptchaOptionsValidator>());
 
 		// Registration-time choices must read the callback's result directly, because the
 		// registered options only exist once the container resolves them.
 		switch (wrappedOptions.CaptchaProvider)
 		{
 			case CaptchaProvider.ReCaptcha:
+				services.AddGoogleReCaptchaSerivce();
 				break;
 			case CaptchaProvider.HCaptcha:
+				services.TryAddScoped<IDomFileInjector, DomFileInjector>();
+				services.TryAddScoped<HCaptchaJS>();
 				break;
 
 			case CaptchaProvider.None:
