@@ -18,7 +18,7 @@ public class DomFileInjector : IDomFileInjector
 
 	public async ValueTask<bool> LoadJavaScriptFileAsync(string src, string? type, bool async, bool defer, string? integrity, string? crossOrigin, bool noModule, string? referrerPolicy, string? nonce, string? fetchPriority, string tag, CancellationToken cancellationToken = default)
 	{
-		var jsModule = await this.GetJsModuleAsync(cancellationToken).ConfigureAwait(false);
+		var jsModule = await this.GetJsModuleAsync().ConfigureAwait(false);
 		return await jsModule.InvokeAsync<bool>("loadScript", cancellationToken, src, type, async, defer, integrity, crossOrigin, noModule, referrerPolicy, nonce, fetchPriority, tag).ConfigureAwait(false);
 	}
 
@@ -32,12 +32,15 @@ public class DomFileInjector : IDomFileInjector
 	{
 		using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		timeout.CancelAfter(timeoutMilliseconds);
-		var jsModule = await this.GetJsModuleAsync(timeout.Token).ConfigureAwait(false);
+		var jsModule = await this.GetJsModuleAsync().ConfigureAwait(false);
 		await jsModule.InvokeVoidAsync(identifier, timeout.Token, argument).ConfigureAwait(false);
 	}
 
-	private Task<IJSObjectReference> GetJsModuleAsync(CancellationToken cancellationToken) =>
+	/// <summary>
+	/// The import is shared by every later call, so no caller's token or timeout cancels it.
+	/// </summary>
+	private Task<IJSObjectReference> GetJsModuleAsync() =>
 		// Served with the library's other static web assets under _content/ plus the assembly name.
-		this.jsModuleTask ??= this.jsRuntime.InvokeAsync<IJSObjectReference>("import", cancellationToken,
+		this.jsModuleTask ??= this.jsRuntime.InvokeAsync<IJSObjectReference>("import",
 			$"./_content/{GetType().GetTypeInfo().Assembly.GetName().Name}/dist/js/DomFileInjector.js").AsTask();
 }

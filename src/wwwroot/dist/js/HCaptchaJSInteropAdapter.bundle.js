@@ -12,8 +12,7 @@ function whenLoaded() {
 export async function renderHCaptcha(dotNetRef, elementId, siteKey, culture) {
     const hcaptcha = await whenLoaded();
     const container = document.getElementById(elementId).querySelector('.h-captcha');
-    let widgetId;
-    widgetId = hcaptcha.render(container, {
+    const widgetId = hcaptcha.render(container, {
         sitekey: siteKey,
         hl: culture,
         theme: container.dataset.theme,
