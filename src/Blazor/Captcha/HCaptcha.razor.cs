@@ -139,14 +139,21 @@ namespace Jalnovik.Blazor.Captcha
 			{
 				try
 				{
-					await this.HCaptchaAdapter.DeregisterEventsAsync(this.captchaId, OperationCancellationToken).ConfigureAwait(false);
-					await this.HCaptchaAdapter.DisposeAsync().ConfigureAwait(false);
+					try
+					{
+						await this.HCaptchaAdapter.DeregisterEventsAsync(this.captchaId, OperationCancellationToken).ConfigureAwait(false);
+					}
+					finally
+					{
+						// Runs even when deregistration fails, so the module and script are released.
+						await this.HCaptchaAdapter.DisposeAsync().ConfigureAwait(false);
+					}
 				}
 				catch (Exception ex)
 				{
 					// Cleanup errors are logged and swallowed so that the object reference below
 					// is still disposed.
-					this.Logger?.LogWarning("HCaptcha cleanup error.", ex);
+					this.Logger?.LogWarning(ex, "HCaptcha cleanup error.");
 				}
 			}
 

@@ -75,11 +75,10 @@ namespace Jalnovik.Blazor.Captcha
 		/// <param name="cancellationToken">A cancellation token.</param>
 		public async ValueTask DeregisterEventsAsync(string captchaId, CancellationToken cancellationToken = default)
 		{
-			await this.InitializeJsModuleAsync(cancellationToken).ConfigureAwait(false);
-			// Without a widget id there is nothing to deregister, but the module and script are
-			// still loaded above.
+			// Without a widget id there is nothing to deregister, so nothing is loaded for it.
 			if (!string.IsNullOrEmpty(captchaId))
 			{
+				await this.InitializeJsModuleAsync(cancellationToken).ConfigureAwait(false);
 				var jsModule = await this.jsModuleTask!.Value.ConfigureAwait(false);
 				await jsModule.InvokeVoidAsync("unregisterHCaptchaEvents", cancellationToken, captchaId).ConfigureAwait(false);
 			}
@@ -96,10 +95,9 @@ namespace Jalnovik.Blazor.Captcha
 				// Static web assets of a library are served under _content/ plus the assembly
 				// name.
 				var scriptPath = $"./_content/{GetType().GetTypeInfo().Assembly.GetName().Name}";
-				// The token captured here is the one from the first call and is reused by the
-				// single import.
+				// The single import is shared by every later call, so no caller's token cancels it.
 				this.jsModuleTask = new(() =>
-					this.jsRuntime.InvokeAsync<IJSObjectReference>("import", cancellationToken,
+					this.jsRuntime.InvokeAsync<IJSObjectReference>("import",
 					$"{scriptPath}/dist/js/HCaptchaJSInteropAdapter.bundle.js").AsTask());
 			}
 
@@ -136,10 +134,6 @@ namespace Jalnovik.Blazor.Captcha
 		/// </summary>
 		public async ValueTask DisposeAsync()
 		{
-			// Called to make sure the module exists, which also imports it and loads the script if
-			// disposal happens first.
-			await this.InitializeJsModuleAsync().ConfigureAwait(false);
-
 			// IsValueCreated is checked so the module is disposed only if its import was started.
 			if (this.jsModuleTask is not null && this.jsModuleTask.IsValueCreated)
 			{

@@ -20,6 +20,7 @@ namespace Jalnovik.Blazor.Captcha
 	public partial class ReCaptchaV2 : ComponentBase, IAsyncDisposable, ICancellationParameters, ICultureParameters, IDomIdParameters, IInlineStyleParameters, IUIThemeParameters
 	{
 		private string captchaId = null!;
+		private DotNetObjectReference<ReCaptchaV2>? dotNetRef;
 		/// <summary>
 		/// Holds a culture requested before the widget existed; applied once the first render
 		/// yields a widget id.
@@ -78,10 +79,10 @@ namespace Jalnovik.Blazor.Captcha
 		{
 			if (firstRender)
 			{
-				// The object reference created here is not stored, so this component never
-				// disposes it.
+				// The object reference is kept so that disposal can release it.
+				this.dotNetRef = DotNetObjectReference.Create(this);
 				this.captchaId = await this.ReCaptchaV2Adapter.RenderCaptchaAsync(
-					DotNetObjectReference.Create(this),
+					this.dotNetRef,
 					this.Id,
 					this.SiteKey,
 					DefaultCulture.TwoLetterISOLanguageName,
@@ -197,9 +198,11 @@ namespace Jalnovik.Blazor.Captcha
 				{
 					// Errors are logged and swallowed so disposal of the component itself always
 					// completes.
-					this.Logger?.LogWarning("ReCaptchaV2 cleanup error.", ex);
+					this.Logger?.LogWarning(ex, "ReCaptchaV2 cleanup error.");
 				}
 			}
+			this.dotNetRef?.Dispose();
+			this.dotNetRef = null;
 			GC.SuppressFinalize(this);
 		}
 

@@ -98,11 +98,10 @@ public class ReCaptchaV2JS : IAsyncDisposable
             var assemblyName = GetType().GetTypeInfo().Assembly.GetName().Name;
             var scriptPath = $"./_content/{assemblyName}";
 
-            // Lazy defers the import until Value is first read. The token captured here is the one
-            // from the first call, and the import uses it even if later calls pass a different
-            // token.
+            // Lazy defers the import until Value is first read. The import is shared by every later
+            // call, so no caller's token cancels it.
             jsModuleTask = new(() => jsRuntime.InvokeAsync<IJSObjectReference>(
-             "import", cancellationToken, scriptPath + "/dist/js/GReCaptchaJSInteropAdapter.bundle.js").AsTask());
+             "import", scriptPath + "/dist/js/GReCaptchaJSInteropAdapter.bundle.js").AsTask());
         }
 
         if (!loaderInitialized)
@@ -132,7 +131,6 @@ public class ReCaptchaV2JS : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await InitializeJsModuleAsync().ConfigureAwait(false);
         // The module is disposed only if its import was started. Otherwise there is nothing to
         // release.
         if ((jsModuleTask is not null) && jsModuleTask.IsValueCreated)

@@ -28,6 +28,7 @@ public class ReCaptchaV3 : ComponentBase, IAsyncDisposable, ICancellationParamet
     #endregion
 
     private string reCaptchaV3Token = string.Empty;
+    private DotNetObjectReference<ReCaptchaV3> dotNetRef;
 
     #region Parameters
 
@@ -71,7 +72,9 @@ public class ReCaptchaV3 : ComponentBase, IAsyncDisposable, ICancellationParamet
         // re-renders.
         if (firstRender)
         {
-            reCaptchaV3Token = await ReCaptchaV3Adapter.RenderCaptchaAsync(DotNetObjectReference.Create(this),
+            // Kept so that disposal can release it.
+            dotNetRef = DotNetObjectReference.Create(this);
+            reCaptchaV3Token = await ReCaptchaV3Adapter.RenderCaptchaAsync(dotNetRef,
                                                                          SiteKey,
                                                                          DefaultCulture.TwoLetterISOLanguageName,
                                                                          IsDarkTheme ? "dark" : "light",
@@ -143,6 +146,8 @@ public class ReCaptchaV3 : ComponentBase, IAsyncDisposable, ICancellationParamet
                 Logger?.LogWarning(ex, "ReCaptchaV3 cleanup error.");
             }
         }
+        dotNetRef?.Dispose();
+        dotNetRef = null;
 
         GC.SuppressFinalize(this);
 

@@ -60,8 +60,9 @@ public class ReCaptchaV3JS : IAsyncDisposable
             var assemblyName = GetType().GetTypeInfo().Assembly.GetName().Name;
             var scriptPath = $"./_content/{assemblyName}";
 
+            // The import is shared by every later call, so no caller's token cancels it.
             jsModuleTask = new(() => jsRuntime.InvokeAsync<IJSObjectReference>(
-             "import", cancellationToken, scriptPath + "/dist/js/GReCaptchaJSInteropAdapter.bundle.js").AsTask());
+             "import", scriptPath + "/dist/js/GReCaptchaJSInteropAdapter.bundle.js").AsTask());
         }
 
         if (!loaderInitialized)

@@ -30,9 +30,10 @@ public class DomFileInjector : IDomFileInjector
 
 	private async ValueTask InvokeWithTimeoutAsync(string identifier, string argument, int timeoutMilliseconds, CancellationToken cancellationToken)
 	{
+		var jsModule = await this.GetJsModuleAsync().ConfigureAwait(false);
+		// The timeout counts from the call itself, not from the module's first import.
 		using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		timeout.CancelAfter(timeoutMilliseconds);
-		var jsModule = await this.GetJsModuleAsync().ConfigureAwait(false);
 		await jsModule.InvokeVoidAsync(identifier, timeout.Token, argument).ConfigureAwait(false);
 	}
 
