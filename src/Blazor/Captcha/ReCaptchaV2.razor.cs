@@ -190,8 +190,8 @@ namespace Jalnovik.Blazor.Captcha
 			{
 				try
 				{
-					// Only the adapter is disposed here; no event deregistration call is made for
-					// this widget.
+					// No event deregistration call is made for this widget; the adapter is
+					// disposed directly.
 					await this.ReCaptchaV2Adapter.DisposeAsync().ConfigureAwait(false);
 				}
 				catch (Exception ex)
