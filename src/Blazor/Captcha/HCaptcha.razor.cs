@@ -270,24 +270,24 @@ namespace Jalnovik.Blazor.Captcha
 		/// <summary>
 		/// Builds the render tree for the captcha component.
 		/// </summary>
-		/// <param name="__builder">The render tree builder.</param>
-		protected override void BuildRenderTree(RenderTreeBuilder __builder)
+		/// <param name="builder">The render tree builder.</param>
+		protected override void BuildRenderTree(RenderTreeBuilder builder)
 		{
-			__builder.OpenElement(0, "div");
-			__builder.AddAttribute(1, "id", this.Id);
-			__builder.AddAttribute(2, "style", GenerateInlineStyle());
-			__builder.AddAttribute(3, "class", this.CssClasses);
-			__builder.OpenElement(4, "div");
-			__builder.AddAttribute(5, "class", "h-captcha");
+			builder.OpenElement(0, "div");
+			builder.AddAttribute(1, "id", this.Id);
+			builder.AddAttribute(2, "style", GenerateInlineStyle());
+			builder.AddAttribute(3, "class", this.CssClasses);
+			builder.OpenElement(4, "div");
+			builder.AddAttribute(5, "class", "h-captcha");
 			// On the first render the id is not yet known, so this reads "hcaptcha-container-"
 			// followed by nothing.
-			__builder.AddAttribute(6, "id", "hcaptcha-container-" + this.captchaId);
-			__builder.AddAttribute(7, "data-sitekey", this.SiteKey);
-			__builder.AddAttribute(8, "data-theme", this.IsDarkTheme ? "dark" : "light");
+			builder.AddAttribute(6, "id", "hcaptcha-container-" + this.captchaId);
+			builder.AddAttribute(7, "data-sitekey", this.SiteKey);
+			builder.AddAttribute(8, "data-theme", this.IsDarkTheme ? "dark" : "light");
 			// Lower-cased enum name, so Normal becomes "normal" for the provider attribute.
-			__builder.AddAttribute(9, "data-size", this.Size.ToString().ToLower());
-			__builder.CloseElement();
-			__builder.CloseElement();
+			builder.AddAttribute(9, "data-size", this.Size.ToString().ToLower());
+			builder.CloseElement();
+			builder.CloseElement();
 		}
 
 		/// <summary>

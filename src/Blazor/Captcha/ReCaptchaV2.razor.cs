@@ -297,25 +297,25 @@ namespace Jalnovik.Blazor.Captcha
 		/// <summary>
 		/// Builds the render tree for the ReCaptcha component.
 		/// </summary>
-		/// <param name="__builder">An instance of <see cref="RenderTreeBuilder"/>.</param>
-		protected override void BuildRenderTree(RenderTreeBuilder __builder)
+		/// <param name="builder">An instance of <see cref="RenderTreeBuilder"/>.</param>
+		protected override void BuildRenderTree(RenderTreeBuilder builder)
 		{
-			__builder.OpenElement(0, "div");
+			builder.OpenElement(0, "div");
 			// On the first render the widget id is still empty, so this id is
 			// "recaptcha-container-" with no suffix.
-			__builder.AddAttribute(1, "id", "recaptcha-container-" + this.captchaId);
-			__builder.AddAttribute(2, "style", GenerateInlineStyle());
-			__builder.AddAttribute(3, "class", this.CssClasses);
+			builder.AddAttribute(1, "id", "recaptcha-container-" + this.captchaId);
+			builder.AddAttribute(2, "style", GenerateInlineStyle());
+			builder.AddAttribute(3, "class", this.CssClasses);
 
-			__builder.OpenElement(4, "div");
-			__builder.AddAttribute(5, "class", "g-recaptcha");
+			builder.OpenElement(4, "div");
+			builder.AddAttribute(5, "class", "g-recaptcha");
 			// The inner div carries Id, and this is the element the widget is rendered into.
-			__builder.AddAttribute(6, "id", Id);
-			__builder.AddAttribute(7, "data-sitekey", this.SiteKey);
-			__builder.AddAttribute(8, "data-theme", this.IsDarkTheme ? "dark" : "light");
-			__builder.CloseElement();
+			builder.AddAttribute(6, "id", Id);
+			builder.AddAttribute(7, "data-sitekey", this.SiteKey);
+			builder.AddAttribute(8, "data-theme", this.IsDarkTheme ? "dark" : "light");
+			builder.CloseElement();
 
-			__builder.CloseElement();
+			builder.CloseElement();
 		}
 
 		/// <summary>
