@@ -163,5 +163,5 @@ internal sealed class NumberOrStringToStringConverter : JsonConverter<string>
         return (doc.RootElement.ToString());
     }
 
-    public override void Write(Utf8JsonWriter w, string v, JsonSerializerOptions o) => w.WriteStringValue(v);
+    public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) => writer.WriteStringValue(value);
 }

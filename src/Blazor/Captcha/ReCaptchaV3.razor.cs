@@ -83,9 +83,9 @@ public class ReCaptchaV3 : ComponentBase, IAsyncDisposable, ICancellationParamet
             // A language queued before the widget existed is applied once it does.
             if (!string.IsNullOrWhiteSpace(pendingCulture))
             {
-                var c = pendingCulture;
+                var deferredCulture = pendingCulture;
                 pendingCulture = null;
-                await SetCultureAsync(c).ConfigureAwait(false);
+                await SetCultureAsync(deferredCulture).ConfigureAwait(false);
             }
         }
     }
