@@ -49,11 +49,11 @@ public class ReCaptchaV2JS : IAsyncDisposable
         await InitializeJsModuleAsync(cancellationToken).ConfigureAwait(false);
         var jsModule = await jsModuleTask.Value.ConfigureAwait(false);
         string responseText = await jsModule.InvokeAsync<string>("renderGoogleReCaptchaV2", cancellationToken, objectReference, elementId, siteKey, culture).ConfigureAwait(false);
-        Logger?.LogTrace($"{responseText}");
+        Logger?.LogTrace(responseText);
         // The widget id may arrive as a JSON number or a string. The converter on
         // CaptchaRenderData turns either form into a string.
         var renderData = JsonSerializer.Deserialize<CaptchaRenderData>(responseText);
-        Logger?.LogTrace($"{renderData.WidgetId}");
+        Logger?.LogTrace(renderData.WidgetId);
         Logger?.LogTrace($"{renderData.Result}");
         return renderData.WidgetId;
     }
@@ -73,8 +73,8 @@ public class ReCaptchaV2JS : IAsyncDisposable
     {
         await InitializeJsModuleAsync(cancellationToken).ConfigureAwait(false);
         var jsModule = await jsModuleTask.Value.ConfigureAwait(false);
-        Logger?.LogTrace($"{captchaContainer}");
-        Logger?.LogTrace($"{newCulture}");
+        Logger?.LogTrace(captchaContainer);
+        Logger?.LogTrace(newCulture);
         await jsModule.InvokeAsync<string>("setLanguage", cancellationToken, captchaContainer, newCulture).ConfigureAwait(false);
     }
 
@@ -110,7 +110,8 @@ public class ReCaptchaV2JS : IAsyncDisposable
             // the v2 script is added under the same tag.
             await domFileInjector.UnloadJavaScriptFileByTagAsync("Captcha", 250, cancellationToken).ConfigureAwait(false);
 
-            var loadScriptOperation = domFileInjector.LoadJavaScriptFileAsync(
+            // Stays false if loading reports failure, so the next call tries again.
+            loaderInitialized = await domFileInjector.LoadJavaScriptFileAsync(
                 scriptSrc,
                 "text/javascript",
                 true,
@@ -122,10 +123,7 @@ public class ReCaptchaV2JS : IAsyncDisposable
                 null,
                 null,
                 "Captcha",
-                cancellationToken);
-
-            // Stays false if loading reports failure, so the next call tries again.
-            loaderInitialized = await loadScriptOperation.ConfigureAwait(false);
+                cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -133,7 +131,7 @@ public class ReCaptchaV2JS : IAsyncDisposable
     {
         // The module is disposed only if its import was started. Otherwise there is nothing to
         // release.
-        if ((jsModuleTask is not null) && jsModuleTask.IsValueCreated)
+        if (jsModuleTask is not null && jsModuleTask.IsValueCreated)
         {
             var jsModule = await jsModuleTask.Value.ConfigureAwait(false);
             await domFileInjector.UnloadJavaScriptFileAsync(scriptSrc).ConfigureAwait(false);
@@ -160,7 +158,7 @@ internal sealed class NumberOrStringToStringConverter : JsonConverter<string>
         if (reader.TokenType == JsonTokenType.Number) return reader.GetInt32().ToString(CultureInfo.InvariantCulture);
         if (reader.TokenType == JsonTokenType.Null) return string.Empty;
         using var doc = JsonDocument.ParseValue(ref reader);
-        return (doc.RootElement.ToString());
+        return doc.RootElement.ToString();
     }
 
     public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) => writer.WriteStringValue(value);

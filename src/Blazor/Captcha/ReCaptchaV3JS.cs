@@ -74,7 +74,8 @@ public class ReCaptchaV3JS : IAsyncDisposable
             // "dark" and BottomLeft give "...render=abc&hl=de&theme=dark&badge=bottomleft". Later
             // language changes go through setLanguageV3 instead of a new URL.
             scriptSrc = $"{scriptSrcBase}{siteKey}&hl={culture}&theme={theme}&badge={position.ToString().ToLower()}";
-            var loadScriptOperation = domFileInjector.LoadJavaScriptFileAsync(
+            // Stays false after a failed load, so the next call rebuilds the URL and tries again.
+            loaderInitialized = await domFileInjector.LoadJavaScriptFileAsync(
                 scriptSrc,
                 "text/javascript",
                 true,
@@ -86,16 +87,13 @@ public class ReCaptchaV3JS : IAsyncDisposable
                 null,
                 null,
                 "Captcha",
-                cancellationToken);
-
-            // Stays false after a failed load, so the next call rebuilds the URL and tries again.
-            loaderInitialized = await loadScriptOperation.ConfigureAwait(false);
+                cancellationToken).ConfigureAwait(false);
         }
     }
 
     public async ValueTask DisposeAsync()
     {
-        if ((jsModuleTask is not null) && jsModuleTask.IsValueCreated)
+        if (jsModuleTask is not null && jsModuleTask.IsValueCreated)
         {
             var jsModule = await jsModuleTask.Value.ConfigureAwait(false);
             // The badge is removed through the module, so this must run before the module is
