@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Jalnovik.Blazor.Captcha;
 
@@ -7,9 +7,9 @@ namespace Jalnovik.Blazor.Captcha;
 /// </summary>
 internal record CaptchaRenderData
 {
-    [System.Text.Json.Serialization.JsonPropertyName("result")]
+    [JsonPropertyName("result")]
     public bool Result { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("widgetId"), System.Text.Json.Serialization.JsonConverter(typeof(NumberOrStringToStringConverter))]
+    [JsonPropertyName("widgetId"), JsonConverter(typeof(NumberOrStringToStringConverter))]
     public string WidgetId { get; set; }
 }
